@@ -1,5 +1,5 @@
 using UnityEngine;
-using DataOwnerSample.DataModel;
+using DataSpace = DataModel.DataSpace;
 using ME;
 using ME.MEMath.Bounds;
 

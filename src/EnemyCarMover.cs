@@ -1,6 +1,5 @@
 using UnityEngine;
 using Holoville.HOTween;
-using DataOwnerSample;
 using System;
 
 public class EnemyCarMover : MonoBehaviour
@@ -69,6 +68,7 @@ public class EnemyCarMover : MonoBehaviour
 		braked = false;
 		turning = false;
 		turned = false;
+		soundEvent = false;
 		// About 29% of cars (rolls 71 to 99 out of 0 to 99) are set to brake once they have
 		// travelled 200 units.
 		shouldBrake = UnityEngine.Random.Range(0, 100) > 70;
@@ -136,7 +136,7 @@ public class EnemyCarMover : MonoBehaviour
 
 		float turnDuration = 2.0f;
 		float brakeDuration = 1f;
-		// The sound event fires once per spawn; the soundEvent flag stays set afterwards.
+		// The sound event fires once per spawn.
 		if (distance > soundEventDistance && !soundEvent)
 		{
 			soundEvent = true;
@@ -168,7 +168,7 @@ public class EnemyCarMover : MonoBehaviour
 				turnFromZ = transform.position.z;
 				Vector3 tempVector;
 				Vector3 turnToRotation;
-				if (turnType == TrafficGenerator.TurnType.LEFT)
+				if (turnType == TrafficGenerator.TurnType.LEFT_TURN)
 				{
 					if (turnLightLeft != null)
 					{
@@ -240,7 +240,7 @@ public class EnemyCarMover : MonoBehaviour
 		bool result = false;
 		EnemyCarMover[] activeCars;
 		int desiredRowIndex = myRowIndex;
-		if (turnType == TrafficGenerator.TurnType.LEFT)
+		if (turnType == TrafficGenerator.TurnType.LEFT_TURN)
 		{
 			desiredRowIndex = myRowIndex - 1;
 		}
@@ -282,6 +282,7 @@ public class EnemyCarMover : MonoBehaviour
 		if (result)
 		{
 			TrafficGenerator.Instance.moveToRow(this, myRowIndex, desiredRowIndex);
+			myRowIndex = desiredRowIndex;
 		}
 		return result;
 	}

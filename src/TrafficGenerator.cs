@@ -225,8 +225,7 @@ public class TrafficGenerator : MonoBehaviour {
 
     public void despawnEvent(EnemyCarMover car)
 	{
-		// Only rows 1 to 3 are removed from the spawn point list; cars on row 0 stay in that list.
-		if (car.myRowIndex > 0 && car.myRowIndex < 4)
+		if (car.myRowIndex >= 0 && car.myRowIndex < 4)
 		{
 			spawnPoints[car.myRowIndex].activeCars.Remove(car);
 		}
@@ -452,9 +451,8 @@ public class TrafficGenerator : MonoBehaviour {
 	public void getNearestCars(int row,float x,out EnemyCarMover back,out EnemyCarMover front)
 	{
 		EnemyCarMover[] cars = getActiveCarsInRow(row);
-		// Assumes at least two cars in the row; fewer throws, and x is not used.
-		back = cars[0];
-		front = cars[1];
+		back = cars.Where(c => c.transform.position.x < x).OrderByDescending(c => c.transform.position.x).FirstOrDefault();
+		front = cars.Where(c => c.transform.position.x > x).OrderBy(c => c.transform.position.x).FirstOrDefault();
 	}
 	
 	

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class MELeaderboardController : MonoBehaviour
+{
+	public enum Type { Facebook }
+}

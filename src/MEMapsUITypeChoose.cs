@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class MEMapsUITypeChoose : MonoBehaviour
+{
+	public enum Category { FreeRideAndMultiplayer }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class MissionObserver : MonoBehaviour
+{
+	public static void ShowMissionBuyOrStartRace()
+	{
+		Application.LoadLevel(StartRaceTrackOnClick.raceToStartSceneName);
+	}
+}

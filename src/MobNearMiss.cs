@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class MobNearMiss : MonoBehaviour
+{
+	public bool crashed = false;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class StartRaceTrackOnClick : MonoBehaviour
+{
+	public static string raceToStartSceneName;
+}
