@@ -29,29 +29,25 @@ public static class Program
 
     static void Title(string text) { Console.WriteLine(); Console.WriteLine("== " + text); }
 
-    static string Name(EnemyCarMover car) { return car == null ? "-" : car.name + "#" + car.GetHashCode() % 1000; }
+    static readonly Dictionary<EnemyCarMover, int> ids = new Dictionary<EnemyCarMover, int>();
 
-    /// <summary>Runs frames, printing each car the generator puts on the road; returns how many.</summary>
+    static string Name(EnemyCarMover car)
+    {
+        if (car == null) return "-";
+        if (!ids.ContainsKey(car)) ids[car] = ids.Count + 1;
+        return car.name + "#" + ids[car];
+    }
+
+    /// <summary>Runs frames, printing each car the generator puts on the road when asked; returns how many.</summary>
     static int Watch(float seconds, bool print = true)
     {
-        int spawned = 0;
-        var seen = new HashSet<Transform>(scene.traffic.activeCars ?? new List<Transform>());
-        for (float t = 0; t < seconds - RaceScene.Step / 2; t += RaceScene.Step)
+        return scene.Watch(seconds, car =>
         {
-            Loop.Frame(RaceScene.Step);
-            foreach (var t2 in scene.traffic.activeCars.Where(c => !seen.Contains(c)).ToList())
-            {
-                seen.Add(t2);
-                instances.Add(t2);
-                spawned++;
-                var car = t2.GetComponent<EnemyCarMover>();
-                var lane = scene.traffic.spawnPoints[car.myRowIndex];
-                if (print) Console.WriteLine("  {0,5:F2}s {1} on lane {2}, speed {3:F1} (lane {4}-{5}), {6}, behind it {7}",
-                    Time.timeSinceLevelLoad, Name(car), car.myRowIndex, car.speed, lane.minSpeed, lane.maxSpeed, car.turnType, Name(car.nextCar));
-            }
-            seen.RemoveWhere(c => !scene.traffic.activeCars.Contains(c));
-        }
-        return spawned;
+            instances.Add(car.transform);
+            var lane = scene.traffic.spawnPoints[car.myRowIndex];
+            if (print) Console.WriteLine("  {0,5:F2}s {1} on lane {2}, speed {3:F1} (lane {4}-{5}), {6}, behind it {7}",
+                Time.timeSinceLevelLoad, Name(car), car.myRowIndex, car.speed, lane.minSpeed, lane.maxSpeed, car.turnType, Name(car.nextCar));
+        });
     }
 
     static void Rows()
@@ -88,16 +84,6 @@ public static class Program
         Console.WriteLine("  editor command \"spawn!\": {0} on lane {1}", Name(first), first.myRowIndex);
     }
 
-    /// <summary>The editor's "spawn!" on lane 0, then the given speed and turn.</summary>
-    static EnemyCarMover Spawn(float speed, TrafficGenerator.TurnType turn = TrafficGenerator.TurnType.NO_TURN)
-    {
-        RaceScene.Menu(scene.traffic, "spawn!");
-        var car = scene.traffic.activeCars.Last().GetComponent<EnemyCarMover>();
-        car.speed = speed;
-        car.turnType = turn;
-        return car;
-    }
-
     static void Cars()
     {
         Title("Traffic cars");
@@ -106,21 +92,21 @@ public static class Program
         scene.traffic.Deactivate();
         PoolManager.Pools["Enemies"].limitAmount = 20;
         scene.Run(RaceScene.Step);
-        var a = Spawn(40);
-        var b = Spawn(30);
+        var a = scene.SpawnCar(40);
+        var b = scene.SpawnCar(30);
         scene.Run(RaceScene.Step);
         Console.WriteLine("  slower car {0} (30) spawned {1:F1} units ahead of {2} (40): the car behind now drives {3}",
             Name(b), (b.transform.position - a.transform.position).magnitude, Name(a), a.speed);
-        var c = Spawn(40);
+        var c = scene.SpawnCar(40);
         scene.Run(0.3f);
-        var d = Spawn(30);
+        var d = scene.SpawnCar(30);
         scene.Run(RaceScene.Step);
         Console.WriteLine("  slower car {0} (30) {1:F1} units ahead of {2} (40): speed tween started {3}; after 2 s {2} drives {4:F1}",
             Name(d), (d.transform.position - c.transform.position).magnitude, Name(c), c.speedTweener != null, Run(2, () => c.speed));
 
         for (int i = 0; i < 10; i++)
         {
-            var car = Spawn(40);
+            var car = scene.SpawnCar(40);
             car.nextCar = null;
             scene.Run(3);
             if (car.brakeLight.gameObject.activeSelf)
@@ -131,8 +117,8 @@ public static class Program
             Console.WriteLine("  {0} drove on at {1:F1} without braking", Name(car), car.speed);
         }
 
-        var e = Spawn(40, TrafficGenerator.TurnType.RIGHT_TURN);
-        var f = Spawn(40, TrafficGenerator.TurnType.RIGHT_TURN);
+        var e = scene.SpawnCar(40, TrafficGenerator.TurnType.RIGHT_TURN);
+        var f = scene.SpawnCar(40, TrafficGenerator.TurnType.RIGHT_TURN);
         var start = e.transform.right;
         scene.Run(2.7f);
         Console.WriteLine("  {0} turning right: turn light on {1}, z {2:F2}, heading {3}", Name(e), e.turnLightRight.gameObject.activeSelf, e.transform.position.z, e.transform.right);
@@ -143,18 +129,18 @@ public static class Program
         Console.WriteLine("  {0} asked to turn with {1} within 40 units in row 1: refused, z {2:F2}, row {3}", Name(f), Name(e), f.transform.position.z, f.myRowIndex);
 
         scene.Run(10);
-        var g = Spawn(40);
+        var g = scene.SpawnCar(40);
         Func<int> sounds = () => g.GetComponent<PlayMakerFSM>().events.Count(name => name == "soundEvent");
         Console.WriteLine("  {0} back from the pool had {1} soundEvents; after another 4 s it has {2}", Name(g), sounds(), Run(4, sounds));
 
         var cars = new List<EnemyCarMover>();
-        for (int i = 0; i < 3; i++) { cars.Add(Spawn(40)); scene.Run(0.3f); }
+        for (int i = 0; i < 3; i++) { cars.Add(scene.SpawnCar(40)); scene.Run(0.3f); }
         Console.WriteLine("  row 0 at x {0}", string.Join(", ", cars.Select(car => car.transform.position.x.ToString("F0"))));
         EnemyCarMover back, front;
         scene.traffic.getNearestCars(0, cars[1].transform.position.x + 1, out back, out front);
         Console.WriteLine("  getNearestCars(0, {0:F0}): back at {1:F0}, front at {2:F0}", cars[1].transform.position.x + 1, back.transform.position.x, front.transform.position.x);
 
-        var h = Spawn(40);
+        var h = scene.SpawnCar(40);
         scene.Run(0.5f);
         var barrier = new GameObject("Barrier").AddComponent<Collider>();
         h.SendMessage("OnTriggerEnter", barrier);
@@ -187,11 +173,7 @@ public static class Program
             RaceScene.Menu(scene.traffic, "spawn!");
             tags.Add(scene.traffic.activeCars.Last().gameObject);
         }
-        for (int i = 0; i < 100 && tags.Take(2).Any(t => t.GetComponent<FBTexture>().texture == null); i++)
-        {
-            scene.Run(RaceScene.Step);
-            System.Threading.Thread.Sleep(5);
-        }
+        scene.RunUntil(() => tags.Take(2).All(t => t.GetComponent<FBTexture>().texture != null), 2, 20);
         foreach (var tag in tags)
         {
             var texture = tag.GetComponent<FBTexture>() ? tag.GetComponent<FBTexture>().texture : null;
@@ -204,7 +186,6 @@ public static class Program
         }
     }
 
-    static int Count(string name) { return UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == name); }
 
     static string Cop(CopAI_back cop) { return string.Format("x {0:F1} z {1:F1}", cop.transform.position.x, cop.transform.position.z); }
 
@@ -219,7 +200,7 @@ public static class Program
             Cop(cop), scene.player.transform.position.x, cop.relativeSpeed, cop.timeToGoAway, cop.GetComponent<CopSmoothFollow>().strength,
             cop.transform.parent.name, scene.traffic.copInScene == cop.gameObject);
         scene.race.PursuitLevel = 3;
-        Console.WriteLine("  pursuit level 3 while it lives: cops on the road {0}", Count("Cop(Clone)"));
+        Console.WriteLine("  pursuit level 3 while it lives: cops on the road {0}", RaceScene.Count("Cop(Clone)"));
 
         scene = new RaceScene();
         scene.Run(0.1f);
@@ -245,27 +226,27 @@ public static class Program
             scene.traffic.SpawnBackCop(1, 5, 5, true);
             scene.traffic.SpawnAmbush();
             scene.traffic.SpawnRoadObstruction();
-            Console.WriteLine("  {0}: cops {1}, ambushes {2}, obstructions {3}", status, Count("Cop(Clone)"), Count("Ambush(Clone)"), Count("Obstruction(Clone)"));
+            Console.WriteLine("  {0}: cops {1}, ambushes {2}, obstructions {3}", status, RaceScene.Count("Cop(Clone)"), RaceScene.Count("Ambush(Clone)"), RaceScene.Count("Obstruction(Clone)"));
         }
 
         scene = new RaceScene();
         Watch(25, false);
         int paused = Watch(4.98f, false);
-        Console.WriteLine("  cars spawned from second 25 to 30: {0}; obstructions before second 30: {1}; two cars put on the road by \"spawn!\"", paused, Count("Obstruction(Clone)"));
-        for (int i = 0; i < 2; i++) Spawn(40);
+        Console.WriteLine("  cars spawned from second 25 to 30: {0}; obstructions before second 30: {1}; two cars put on the road by \"spawn!\"", paused, RaceScene.Count("Obstruction(Clone)"));
+        for (int i = 0; i < 2; i++) scene.SpawnCar(40);
         var cars = scene.traffic.activeCars.Select(t => t.GetComponent<EnemyCarMover>()).ToList();
         scene.Run(0.04f);
         Console.WriteLine("  at second 30: obstructions {0}; {1} cars told to stop, a second later at speed {2}",
-            Count("Obstruction(Clone)"), cars.Count, Run(1, () => string.Join(", ", cars.Select(c => c.speed.ToString("F1")))));
+            RaceScene.Count("Obstruction(Clone)"), cars.Count, Run(1, () => string.Join(", ", cars.Select(c => c.speed.ToString("F1")))));
 
         scene.race.PursuitLevel = 3;
         scene.traffic.copInScene = null;
         var calls = new List<string>();
         for (int second = 31; second <= 45; second++)
         {
-            int before = Count("Ambush(Clone)");
+            int before = RaceScene.Count("Ambush(Clone)");
             scene.traffic.SpawnAmbush();
-            if (Count("Ambush(Clone)") > before) calls.Add(second + " s");
+            if (RaceScene.Count("Ambush(Clone)") > before) calls.Add(second + " s");
             scene.Run(1);
         }
         Console.WriteLine("  SpawnAmbush every second from 31 to 45 s at level 3: ambushes at {0} (at most one each 5 s, Ambush settings: from level 2, Factor 0.2)", string.Join(", ", calls));
@@ -350,7 +331,7 @@ public static class Program
         cop = scene.traffic.copInScene.GetComponent<CopAI_back>();
         Console.WriteLine("  \"spawn COP fwd\": a forced {0} at {1}, relativeSpeed {2}", cop.copType, Cop(cop), cop.relativeSpeed);
         RaceScene.Menu(scene.traffic, "spawn Obstruction");
-        Console.WriteLine("  \"spawn Obstruction\": obstructions {0}", Count("Obstruction(Clone)"));
+        Console.WriteLine("  \"spawn Obstruction\": obstructions {0}", RaceScene.Count("Obstruction(Clone)"));
     }
 
     static string Told()
@@ -358,16 +339,6 @@ public static class Program
         var told = string.Join("; ", UnityPlayerNativeActivity.told);
         UnityPlayerNativeActivity.told.Clear();
         return told == "" ? "nothing" : told;
-    }
-
-    /// <summary>Runs frames while a download may be under way.</summary>
-    static void Download(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++)
-        {
-            scene.Run(RaceScene.Step);
-            System.Threading.Thread.Sleep(5);
-        }
     }
 
     static void PA()
@@ -408,7 +379,7 @@ public static class Program
             UnityPlayerNativeActivity.avatar = "file://" + Path.Combine(RaceScene.PictureFolder, picture);
             var before = PlayerPrefs.GetString("RS_USER_IMG");
             scene.paManager.SendMessage("OnApplicationPause", false);
-            Download(() => PlayerPrefs.GetString("RS_USER_IMG") != before);
+            scene.RunUntil(() => PlayerPrefs.GetString("RS_USER_IMG") != before, 2, 20);
             Console.WriteLine("  resumed with avatar {0}: platform told {1}; RS_USER_IMG {2}, RS_CACHE_IMG {3}", picture, Told(),
                 Path.GetFileName(PlayerPrefs.GetString("RS_USER_IMG", "unset")), PlayerPrefs.GetString("RS_CACHE_IMG", "unset"));
         }

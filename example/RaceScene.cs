@@ -1,9 +1,14 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Android;
 using DataModel;
 using ME;
 using UnityEngine;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 /// <summary>
 /// Unity's part: the objects the race scene and the menu scene would hold, and the frames that run them.
@@ -89,6 +94,53 @@ public class RaceScene
     public void Run(float seconds)
     {
         for (float t = 0; t < seconds - Step / 2; t += Step) Loop.Frame(Step);
+    }
+
+    /// <summary>Runs frames, handing each car the generator puts on the road to onSpawn; returns how many.</summary>
+    public int Watch(float seconds, Action<EnemyCarMover> onSpawn = null)
+    {
+        int spawned = 0;
+        var seen = new HashSet<Transform>(traffic.activeCars ?? new List<Transform>());
+        for (float t = 0; t < seconds - Step / 2; t += Step)
+        {
+            Loop.Frame(Step);
+            foreach (var car in traffic.activeCars.Where(c => !seen.Contains(c)).ToList())
+            {
+                seen.Add(car);
+                spawned++;
+                if (onSpawn != null) onSpawn(car.GetComponent<EnemyCarMover>());
+            }
+            seen.RemoveWhere(c => !traffic.activeCars.Contains(c));
+        }
+        return spawned;
+    }
+
+    /// <summary>Runs frames until done or the seconds are up, waiting a little each frame when asked
+    /// (a download runs off the main thread).</summary>
+    public bool RunUntil(Func<bool> done, float seconds, int sleepMs = 0)
+    {
+        for (float t = 0; t < seconds && !done(); t += Step)
+        {
+            Loop.Frame(Step);
+            Thread.Sleep(sleepMs);
+        }
+        return done();
+    }
+
+    /// <summary>The editor's "spawn!" on lane 0, then the given speed and turn.</summary>
+    public EnemyCarMover SpawnCar(float speed, TrafficGenerator.TurnType turn = TrafficGenerator.TurnType.NO_TURN)
+    {
+        Menu(traffic, "spawn!");
+        var car = traffic.activeCars.Last().GetComponent<EnemyCarMover>();
+        car.speed = speed;
+        car.turnType = turn;
+        return car;
+    }
+
+    /// <summary>How many active objects have this name.</summary>
+    public static int Count(string name)
+    {
+        return Object.FindObjectsOfType<Transform>().Count(t => t.name == name);
     }
 
     /// <summary>Runs a command of Unity's context menu, as the editor does.</summary>
