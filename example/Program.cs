@@ -192,10 +192,8 @@ public static class Program
     static void Pursuit()
     {
         Title("Pursuit");
-        scene = new RaceScene();
-        scene.Run(0.1f);
-        scene.race.PursuitLevel = 2;
-        var cop = scene.traffic.copInScene.GetComponent<CopAI_back>();
+        scene = RaceScene.InPursuit(2);
+        var cop = scene.cop;
         Console.WriteLine("  pursuit level 2: back cop at {0} (player at x {1:F1}), relativeSpeed {2}, timeToGoAway {3}, follow strength {4}, under {5}, copInScene {6}",
             Cop(cop), scene.player.transform.position.x, cop.relativeSpeed, cop.timeToGoAway, cop.GetComponent<CopSmoothFollow>().strength,
             cop.transform.parent.name, scene.traffic.copInScene == cop.gameObject);
@@ -255,10 +253,8 @@ public static class Program
     static void Cops()
     {
         Title("Cops");
-        scene = new RaceScene();
-        scene.Run(0.1f);
-        scene.race.PursuitLevel = 2;
-        var cop = scene.traffic.copInScene.GetComponent<CopAI_back>();
+        scene = RaceScene.InPursuit(2);
+        var cop = scene.cop;
         scene.player.transform.position = new Vector3(0, 0, -6.1f);
         Console.WriteLine("  back cop spawned at {0}; player moves to lane z -6.1", Cop(cop));
         scene.Run(2);
@@ -277,10 +273,8 @@ public static class Program
         Console.WriteLine("  hidden during turbo behind minPosition {0:F1}: despawned {1}", cop.minPosition, !cop.gameObject.activeSelf);
         scene.playerCar.turbo = false;
 
-        scene = new RaceScene();
-        scene.Run(0.1f);
-        scene.race.PursuitLevel = 2;
-        cop = scene.traffic.copInScene.GetComponent<CopAI_back>();
+        scene = RaceScene.InPursuit(2);
+        cop = scene.cop;
         scene.traffic.Deactivate();
         float seconds = 0;
         while (!scene.playerCar.crashed && seconds < 20) { scene.Run(RaceScene.Step); seconds += RaceScene.Step; }
@@ -290,10 +284,8 @@ public static class Program
             scene.playerCar.crashed, scene.player.transform.parent.name, scene.traffic.copInScene == null ? "cleared" : "set", scene.traffic.isActive);
         Console.WriteLine("  the wreck leaves through its Despawner: gone after 3 s {0}", Run(3.1f, () => !cop.gameObject.activeSelf));
 
-        scene = new RaceScene();
-        scene.Run(0.1f);
-        scene.race.PursuitLevel = 2;
-        cop = scene.traffic.copInScene.GetComponent<CopAI_back>();
+        scene = RaceScene.InPursuit(2);
+        cop = scene.cop;
         scene.Run(RaceScene.Step);
         cop._OnTriggerEnter(new GameObject("Sign"), true, Vector3.zero);
         Console.WriteLine("  _OnTriggerEnter with a Default-layer object: copInScene {0}, cop alive {1}", scene.traffic.copInScene == null ? "cleared" : "set", cop.isAlive);
@@ -323,12 +315,12 @@ public static class Program
         scene.Run(0.1f);
         int tries = 1;
         for (RaceScene.Menu(scene.traffic, "spawn COP"); scene.traffic.copInScene == null; tries++) RaceScene.Menu(scene.traffic, "spawn COP");
-        cop = scene.traffic.copInScene.GetComponent<CopAI_back>();
+        cop = scene.cop;
         Console.WriteLine("  \"spawn COP\": a back cop on roll {0}, relativeSpeed {1}", tries, cop.relativeSpeed);
         PoolManager.Pools["Enemies"].Despawn(cop.transform);
         scene.traffic.copInScene = null;
         RaceScene.Menu(scene.traffic, "spawn COP fwd");
-        cop = scene.traffic.copInScene.GetComponent<CopAI_back>();
+        cop = scene.cop;
         Console.WriteLine("  \"spawn COP fwd\": a forced {0} at {1}, relativeSpeed {2}", cop.copType, Cop(cop), cop.relativeSpeed);
         RaceScene.Menu(scene.traffic, "spawn Obstruction");
         Console.WriteLine("  \"spawn Obstruction\": obstructions {0}", RaceScene.Count("Obstruction(Clone)"));
@@ -336,8 +328,7 @@ public static class Program
 
     static string Told()
     {
-        var told = string.Join("; ", UnityPlayerNativeActivity.told);
-        UnityPlayerNativeActivity.told.Clear();
+        var told = RaceScene.Told();
         return told == "" ? "nothing" : told;
     }
 

@@ -90,6 +90,26 @@ public class RaceScene
         paManager.AddComponent<PAButton>();
     }
 
+    /// <summary>A scene whose race, once started, is raised to the given pursuit level.</summary>
+    public static RaceScene InPursuit(int level)
+    {
+        var scene = new RaceScene();
+        scene.Run(0.1f);
+        scene.race.PursuitLevel = level;
+        return scene;
+    }
+
+    /// <summary>The cop the generator keeps in the scene.</summary>
+    public CopAI_back cop { get { return traffic.copInScene.GetComponent<CopAI_back>(); } }
+
+    /// <summary>What the platform was told since the last call.</summary>
+    public static string Told()
+    {
+        var told = string.Join("; ", UnityPlayerNativeActivity.told);
+        UnityPlayerNativeActivity.told.Clear();
+        return told;
+    }
+
     /// <summary>Runs frames at the fixed step for the given seconds.</summary>
     public void Run(float seconds)
     {

@@ -6,28 +6,21 @@ using Xunit;
 
 public class PATests
 {
-    static string Told()
-    {
-        var told = string.Join("; ", UnityPlayerNativeActivity.told);
-        UnityPlayerNativeActivity.told.Clear();
-        return told;
-    }
-
     [Fact]
     public void PAManager_InitialisesOneSecondAfterAwake_AndTheButtonsLaunchAndPlay()
     {
         var scene = new RaceScene();
         scene.Run(0.98f);
-        Assert.Equal("", Told());
+        Assert.Equal("", RaceScene.Told());
         scene.Run(0.04f);
-        Assert.Equal("initPA()", Told());
+        Assert.Equal("initPA()", RaceScene.Told());
         scene.Run(2);
-        Assert.Equal("", Told());
+        Assert.Equal("", RaceScene.Told());
         var button = scene.paManager.GetComponent<PAButton>();
         button.OnPALaunch();
-        Assert.Equal("launchPA(Ann, Money, 1000)", Told());
+        Assert.Equal("launchPA(Ann, Money, 1000)", RaceScene.Told());
         button.OnPAButtonClick();
-        Assert.Equal("setInfo(Ann, Money, 1000); gamePlay()", Told());
+        Assert.Equal("setInfo(Ann, Money, 1000); gamePlay()", RaceScene.Told());
     }
 
     [Fact]
@@ -59,11 +52,11 @@ public class PATests
         MEMissions.Is1vs1 = true;
         PAStatus.scoreWillShow = 1234;
         UnityEngine.Object.Destroy(new GameObject("Status").AddComponent<PAStatus>().gameObject);
-        Assert.Equal("submitGameScore(1234)", Told());
+        Assert.Equal("submitGameScore(1234)", RaceScene.Told());
         Assert.Equal(-1, PAStatus.scoreWillShow);
         Assert.False(MEMissions.Is1vs1);
         UnityEngine.Object.Destroy(new GameObject("Status").AddComponent<PAStatus>().gameObject);
-        Assert.Equal("", Told());
+        Assert.Equal("", RaceScene.Told());
     }
 
     [Fact]
@@ -84,10 +77,10 @@ public class PATests
         Assert.Equal("file://" + avatar, PlayerPrefs.GetString("RS_USER_IMG"));
         Assert.Equal(Convert.ToBase64String(RaceScene.Png), PlayerPrefs.GetString("RS_CACHE_IMG"));
 
-        Told();
+        RaceScene.Told();
         Application.internetReachability = NetworkReachability.NotReachable;
         scene.paManager.SendMessage("OnApplicationPause", false);
-        Assert.Equal("", Told());
+        Assert.Equal("", RaceScene.Told());
         Assert.False(scene.paManager.GetComponent<PAManager>().HasNetwork());
     }
 
@@ -95,11 +88,11 @@ public class PATests
     public void LevelTwo_InitialisesBeforePlayOnce_AndMbizEventsReachThePlatform()
     {
         var scene = new RaceScene();
-        Told();
+        RaceScene.Told();
         foreach (int level in new[] { 1, 2, 2 }) scene.paManager.SendMessage("OnLevelWasLoaded", level);
-        Assert.Equal("initBeforePlay()", Told());
+        Assert.Equal("initBeforePlay()", RaceScene.Told());
         PAManager.CheckMbizEvent();
-        Assert.Equal("handleMBizEvent()", Told());
+        Assert.Equal("handleMBizEvent()", RaceScene.Told());
         Assert.True(scene.paManager.GetComponent<PAManager>().HasNetwork());
     }
 

@@ -6,21 +6,11 @@ using Xunit;
 
 public class PursuitTests
 {
-    static RaceScene Pursuit(int level = 2)
-    {
-        var scene = new RaceScene();
-        scene.Run(0.1f);
-        scene.race.PursuitLevel = level;
-        return scene;
-    }
-
-    static CopAI_back Cop(RaceScene scene) { return scene.traffic.copInScene.GetComponent<CopAI_back>(); }
-
     [Fact]
     public void PursuitLevelChange_SpawnsOneBackCop30UnitsBehindThePlayer()
     {
-        var scene = Pursuit();
-        var cop = Cop(scene);
+        var scene = RaceScene.InPursuit(2);
+        var cop = scene.cop;
         Assert.Equal(scene.player.transform.position.x - 30, cop.transform.position.x);
         Assert.Equal(2, cop.relativeSpeed);
         Assert.Equal(5, cop.timeToGoAway);
@@ -33,7 +23,7 @@ public class PursuitTests
     [Fact]
     public void BackCopRoll_FollowsTheBackwardSettings_AndForceSkipsIt()
     {
-        var scene = Pursuit(0);
+        var scene = RaceScene.InPursuit(0);
         for (int i = 0; i < 50; i++) scene.traffic.SpawnBackCop(1, 5, 5, true);
         Assert.Null(scene.traffic.copInScene);
         scene.race.PursuitLevel = 1;
@@ -112,8 +102,8 @@ public class PursuitTests
     [Fact]
     public void BackCop_ClosesIn_FallsBackOnTurboOrSwerve_FollowsTheLane_HidesDuringTurbo()
     {
-        var scene = Pursuit();
-        var cop = Cop(scene);
+        var scene = RaceScene.InPursuit(2);
+        var cop = scene.cop;
         scene.player.transform.position = new Vector3(0, 0, -6.1f);
         scene.Run(2);
         Assert.Equal(-22, cop.transform.position.x, 1);
@@ -136,8 +126,8 @@ public class PursuitTests
     [Fact]
     public void BackCopMeetingThePlayer_CrashesThePlayerIntoTheCop()
     {
-        var scene = Pursuit();
-        var cop = Cop(scene);
+        var scene = RaceScene.InPursuit(2);
+        var cop = scene.cop;
         scene.traffic.Deactivate();
         scene.Run(6);
         Assert.False(scene.playerCar.crashed);
@@ -160,8 +150,8 @@ public class PursuitTests
     [Fact]
     public void CopHittingACar_CountsOneCopovTrap_OtherObjectsOnlyFreeTheSlot()
     {
-        var scene = Pursuit();
-        var cop = Cop(scene);
+        var scene = RaceScene.InPursuit(2);
+        var cop = scene.cop;
         scene.Run(RaceScene.Step);
         cop._OnTriggerEnter(new GameObject("Sign"), true, Vector3.zero);
         Assert.Null(scene.traffic.copInScene);
@@ -205,12 +195,12 @@ public class PursuitTests
         scene.Run(0.1f);
         int rolls = 1;
         for (RaceScene.Menu(scene.traffic, "spawn COP"); scene.traffic.copInScene == null && rolls < 50; rolls++) RaceScene.Menu(scene.traffic, "spawn COP");
-        Assert.Equal(5, Cop(scene).relativeSpeed);
+        Assert.Equal(5, scene.cop.relativeSpeed);
         PoolManager.Pools["Enemies"].Despawn(scene.traffic.copInScene.transform);
         scene.traffic.copInScene = null;
         RaceScene.Menu(scene.traffic, "spawn COP fwd");
-        Assert.Equal(CopAI_back.CopType.BACK_COP, Cop(scene).copType);
-        Assert.Equal(2, Cop(scene).relativeSpeed);
+        Assert.Equal(CopAI_back.CopType.BACK_COP, scene.cop.copType);
+        Assert.Equal(2, scene.cop.relativeSpeed);
         RaceScene.Menu(scene.traffic, "spawn Obstruction");
         Assert.Equal(1, RaceScene.Count("Obstruction(Clone)"));
         RaceScene.Menu(scene.traffic, "spawn!");

@@ -51,7 +51,6 @@ namespace UnityEngine
             return (T)value;
         }
 
-        public void Call(string method, params object[] args) { Invoke(method, args); }
         public T Call<T>(string method, params object[] args) { return As<T>(Invoke(method, args)); }
         public void CallStatic(string method, params object[] args) { Invoke(method, args); }
         public T CallStatic<T>(string method, params object[] args) { return As<T>(Invoke(method, args)); }
