@@ -238,16 +238,17 @@ public static class Program
             RaceScene.Count("Obstruction(Clone)"), cars.Count, Run(1, () => string.Join(", ", cars.Select(c => c.speed.ToString("F1")))));
 
         scene.race.PursuitLevel = 3;
-        scene.traffic.copInScene = null;
         var calls = new List<string>();
         for (int second = 31; second <= 45; second++)
         {
             int before = RaceScene.Count("Ambush(Clone)");
             scene.traffic.SpawnAmbush();
-            if (RaceScene.Count("Ambush(Clone)") > before) calls.Add(second + " s");
+            cars = scene.traffic.activeCars.Select(t => t.GetComponent<EnemyCarMover>()).ToList();
             scene.Run(1);
+            if (RaceScene.Count("Ambush(Clone)") > before)
+                calls.Add(string.Format("{0} s (cars told to stop, a second later at speed {1})", second, string.Join(", ", cars.Select(c => c.speed.ToString("F1")))));
         }
-        Console.WriteLine("  SpawnAmbush every second from 31 to 45 s at level 3: ambushes at {0} (at most one each 5 s, Ambush settings: from level 2, Factor 0.2)", string.Join(", ", calls));
+        Console.WriteLine("  SpawnAmbush every second from 31 to 45 s at level 3 (Ambush settings: from level 2, Factor 0.2), at most one each 5 s: ambushes at {0}", string.Join("; ", calls));
     }
 
     static void Cops()
@@ -268,6 +269,10 @@ public static class Program
         Console.WriteLine("  3 s of turbo: cop falls back behind its spawn x and hides at {0}", Cop(cop));
         scene.Run(2);
         Console.WriteLine("  2 s more of turbo: the hidden cop stays put at {0}", Cop(cop));
+        scene.playerCar.turbo = false;
+        Console.WriteLine("  1 s without turbo: the cop closes in and shows again at {0}", Run(1, () => Cop(cop)));
+        scene.playerCar.turbo = true;
+        scene.Run(2.5f);
         cop.minPosition = cop.transform.position.x + 1;
         scene.Run(RaceScene.Step);
         Console.WriteLine("  hidden during turbo behind minPosition {0:F1}: despawned {1}", cop.minPosition, !cop.gameObject.activeSelf);
