@@ -205,16 +205,7 @@ public static class Program
         foreach (int level in new[] { 0, 1, 2 })
         {
             scene.race.PursuitLevel = level;
-            int spawned = 0;
-            for (int i = 0; i < 20; i++)
-            {
-                scene.traffic.SpawnBackCop();
-                if (scene.traffic.copInScene == null) continue;
-                spawned++;
-                PoolManager.Pools["Enemies"].Despawn(scene.traffic.copInScene.transform);
-                scene.traffic.copInScene = null;
-            }
-            Console.WriteLine("  SpawnBackCop() at level {0}: {1} of 20 rolls spawn a cop (Backward settings: from level 1, Factor 0.3)", level, spawned);
+            Console.WriteLine("  SpawnBackCop() at level {0}: {1} of 20 rolls spawn a cop (Backward settings: from level 1, Factor 0.3)", level, scene.BackCopRolls(20));
         }
         foreach (var status in new[] { "a race not in pursuit", "no race" })
         {

@@ -102,6 +102,23 @@ public class RaceScene
     /// <summary>The cop the generator keeps in the scene.</summary>
     public CopAI_back cop { get { return traffic.copInScene.GetComponent<CopAI_back>(); } }
 
+    /// <summary>How many of the given SpawnBackCop rolls spawn a cop; the slot is cleared before each roll.</summary>
+    public int BackCopRolls(int rolls)
+    {
+        int spawned = 0;
+        for (int i = 0; i < rolls; i++)
+        {
+            if (traffic.copInScene != null)
+            {
+                PoolManager.Pools["Enemies"].Despawn(traffic.copInScene.transform);
+                traffic.copInScene = null;
+            }
+            traffic.SpawnBackCop();
+            if (traffic.copInScene != null) spawned++;
+        }
+        return spawned;
+    }
+
     /// <summary>What the platform was told since the last call.</summary>
     public static string Told()
     {

@@ -27,16 +27,7 @@ public class PursuitTests
         for (int i = 0; i < 50; i++) scene.traffic.SpawnBackCop(1, 5, 5, true);
         Assert.Null(scene.traffic.copInScene);
         scene.race.PursuitLevel = 1;
-        int spawned = 0;
-        for (int i = 0; i < 200; i++)
-        {
-            scene.traffic.SpawnBackCop();
-            if (scene.traffic.copInScene == null) continue;
-            spawned++;
-            PoolManager.Pools["Enemies"].Despawn(scene.traffic.copInScene.transform);
-            scene.traffic.copInScene = null;
-        }
-        Assert.InRange(spawned, 40, 90);
+        Assert.InRange(scene.BackCopRolls(200), 40, 90);
     }
 
     [Fact]
