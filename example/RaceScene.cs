@@ -108,15 +108,19 @@ public class RaceScene
         int spawned = 0;
         for (int i = 0; i < rolls; i++)
         {
-            if (traffic.copInScene != null)
-            {
-                PoolManager.Pools["Enemies"].Despawn(traffic.copInScene.transform);
-                traffic.copInScene = null;
-            }
+            ClearCop();
             traffic.SpawnBackCop();
             if (traffic.copInScene != null) spawned++;
         }
         return spawned;
+    }
+
+    /// <summary>Despawns the cop the generator keeps and frees its slot.</summary>
+    public void ClearCop()
+    {
+        if (traffic.copInScene == null) return;
+        PoolManager.Pools["Enemies"].Despawn(traffic.copInScene.transform);
+        traffic.copInScene = null;
     }
 
     /// <summary>What the platform was told since the last call.</summary>

@@ -69,6 +69,7 @@ public class EnemyCarMover : MonoBehaviour
 		turning = false;
 		turned = false;
 		soundEvent = false;
+		distance = 0;
 		// About 29% of cars (rolls 71 to 99 out of 0 to 99) are set to brake once they have
 		// travelled 200 units.
 		shouldBrake = UnityEngine.Random.Range(0, 100) > 70;

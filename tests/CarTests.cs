@@ -112,7 +112,7 @@ public class CarTests
     }
 
     [Fact]
-    public void CarLayerColliderEnteringTheTrigger_CrashesTheCar_OtherLayersDoNothing()
+    public void CarLayerColliderEnteringTheTrigger_CrashesTheCar_OtherLayersDoNothing_TheWreckComesBackAsAWholeCar()
     {
         var scene = Road();
         var car = scene.SpawnCar(40);
@@ -135,5 +135,10 @@ public class CarTests
         Assert.False(car.gameObject.activeSelf);
         Assert.DoesNotContain(car, scene.traffic.getActiveCarsInRow(0));
         Assert.DoesNotContain(car.transform, scene.traffic.activeCars);
+
+        Assert.Same(car, scene.SpawnCar(40));
+        scene.Run(1);
+        Assert.True(car.gameObject.activeSelf);
+        Assert.True(car.isAlive);
     }
 }

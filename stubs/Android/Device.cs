@@ -39,7 +39,7 @@ namespace Android
         }
     }
 
-    /// <summary>com.cyrevex.roadsmash.UnityPlayerNativeActivity: the app, and the PA platform's calls.</summary>
+    /// <summary>UnityPlayerNativeActivity: the app, and the PA platform's calls.</summary>
     public class UnityPlayerNativeActivity
     {
         /// <summary>Every PA call, as "method(arguments)".</summary>
