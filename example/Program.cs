@@ -211,8 +211,8 @@ public static class Program
         {
             scene.race.Status = Race.RaceStatus.Race;
             if (status == "no race") DataOwnerSample.DataModel.RaceManager.CurrentRace = null;
-            scene.Run(5);
             scene.ClearCop();
+            scene.Run(5);
             scene.traffic.SpawnBackCop(1, 5, 5, true);
             scene.traffic.SpawnAmbush();
             scene.traffic.SpawnRoadObstruction();
