@@ -140,5 +140,7 @@ public class CarTests
         scene.Run(1);
         Assert.True(car.gameObject.activeSelf);
         Assert.True(car.isAlive);
+        PoolManager.Pools["Enemies"].limitAmount = 2;
+        Assert.NotSame(car, scene.SpawnCar(40));
     }
 }
