@@ -314,8 +314,7 @@ public static class Program
         for (RaceScene.Menu(scene.traffic, "spawn COP"); scene.traffic.copInScene == null; tries++) RaceScene.Menu(scene.traffic, "spawn COP");
         cop = scene.cop;
         Console.WriteLine("  \"spawn COP\": a back cop on roll {0}, relativeSpeed {1}", tries, cop.relativeSpeed);
-        PoolManager.Pools["Enemies"].Despawn(cop.transform);
-        scene.traffic.copInScene = null;
+        scene.ClearCop();
         RaceScene.Menu(scene.traffic, "spawn COP fwd");
         cop = scene.cop;
         Console.WriteLine("  \"spawn COP fwd\": a forced {0} at {1}, relativeSpeed {2}", cop.copType, Cop(cop), cop.relativeSpeed);

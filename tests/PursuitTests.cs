@@ -187,8 +187,7 @@ public class PursuitTests
         int rolls = 1;
         for (RaceScene.Menu(scene.traffic, "spawn COP"); scene.traffic.copInScene == null && rolls < 50; rolls++) RaceScene.Menu(scene.traffic, "spawn COP");
         Assert.Equal(5, scene.cop.relativeSpeed);
-        PoolManager.Pools["Enemies"].Despawn(scene.traffic.copInScene.transform);
-        scene.traffic.copInScene = null;
+        scene.ClearCop();
         RaceScene.Menu(scene.traffic, "spawn COP fwd");
         Assert.Equal(CopAI_back.CopType.BACK_COP, scene.cop.copType);
         Assert.Equal(2, scene.cop.relativeSpeed);
