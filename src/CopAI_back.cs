@@ -194,7 +194,7 @@ public class CopAI_back : MonoBehaviour
 				{
 					Vector3 crashPos = collisionPoint;
 					crashPos.x = collisionPoint.x - meCollider.GetBounds().extents.z;
-					shaker.ShowCrash(collisionPoint, fromRight, false, 2, () =>
+					shaker.ShowCrash(crashPos, fromRight, false, 2, () =>
 					{
 						CarController.getInstance().Crash(gameObject);
 						PlayerCarManager pcm = PlayerCarManager.getInstance();

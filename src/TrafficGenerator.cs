@@ -80,8 +80,14 @@ public class TrafficGenerator : MonoBehaviour {
         if (race != null && race.Status == Race.RaceStatus.PursuitMode)
         {
             race.PursuitLevelChangedEvent += addCopOnPursuit;   
+            pursuitRace = race;
         }
         obstructionSpawnTimer = 0;
+	}
+
+	private Race pursuitRace;
+	void OnDestroy(){
+		if (pursuitRace != null) pursuitRace.PursuitLevelChangedEvent -= addCopOnPursuit;
 	}
 	
 	private float obstructionSpawnTimer;
@@ -117,7 +123,7 @@ public class TrafficGenerator : MonoBehaviour {
             
         }
         if (!isActive) return;
-		if (CurrentCarSpeed < actualCarSpeed) {
+		if (currentCarSpeed < actualCarSpeed) {
 			CurrentCarSpeed = actualCarSpeed;
 		}
 		// Spawning is paced by distance covered, so faster traffic spawns more often per second.
@@ -166,6 +172,7 @@ public class TrafficGenerator : MonoBehaviour {
         if (Time.timeSinceLevelLoad < ambushTimeStamp + 5) return;
         ambushTimeStamp = Time.timeSinceLevelLoad;
 
+        if (DataOwnerSample.DataModel==null) return;
         var rm = DataOwnerSample.DataModel.RaceManager;
         var race = rm.CurrentRace;
         if (race == null || race.Status != Race.RaceStatus.PursuitMode) return;
@@ -204,6 +211,7 @@ public class TrafficGenerator : MonoBehaviour {
 
     public void SpawnRoadObstruction()
     {
+        if (DataOwnerSample.DataModel==null) return;
         var rm = DataOwnerSample.DataModel.RaceManager;
         var race = rm.CurrentRace;
         if (race == null || race.Status != Race.RaceStatus.PursuitMode) return;
@@ -225,7 +233,7 @@ public class TrafficGenerator : MonoBehaviour {
 
     public void despawnEvent(EnemyCarMover car)
 	{
-		if (car.myRowIndex >= 0 && car.myRowIndex < 4)
+		if (car.myRowIndex >= 0 && car.myRowIndex < spawnPoints.Count)
 		{
 			spawnPoints[car.myRowIndex].activeCars.Remove(car);
 		}
@@ -256,6 +264,7 @@ public class TrafficGenerator : MonoBehaviour {
         // At most one cop from this path is in the scene; copInScene blocks further spawns while
         // it is set.
         if (copInScene != null) return;
+        if (DataOwnerSample.DataModel==null) return;
         var rm = DataOwnerSample.DataModel.RaceManager;
         
         var race = rm.CurrentRace;

@@ -924,7 +924,8 @@ namespace Http
                         // ChangeUniqueID. Such a reply must not mark this client as connected.
                         if (_sessionId != 0 && uniqueId == _uniqueId)
                         {
-                            Status = ClientStatus.Connected;
+                            // A Close while the connect was in flight wins over the reply.
+                            Status = Status == ClientStatus.Disconnecting ? ClientStatus.Disconnected : ClientStatus.Connected;
                         }
                         else
                         {
@@ -943,8 +944,9 @@ namespace Http
             }
             else
             {
-                // A transport error retries right away, without adding back-off, and repeats until
-                // a reply arrives or Close switches the status to Disconnecting.
+                // A transport error retries after a growing back-off, and repeats until a reply
+                // arrives or Close switches the status to Disconnecting.
+                IncreaseDelay();
                 TryConnect();
             }
         }
