@@ -130,11 +130,11 @@ public class TrafficGenerator : MonoBehaviour {
 		lastSpawnDistance += currentCarSpeed*Time.deltaTime;
         // Density 1 gives 40*6=240, clamped to 200; density 3 gives 160; density 6 or more clamps
         // to 50.
-        float time = Mathf.Clamp(40 * (7 - trafficDensity), 50, 200);
+        float gap = Mathf.Clamp(40 * (7 - trafficDensity), 50, 200);
 
         // Jitters the gap by a third either way: a gap of 150 becomes a value from 100 to 200.
-        time = Random.Range(time - time / 3, time + time / 3);
-        if (lastSpawnDistance > time)
+        gap = Random.Range(gap - gap / 3, gap + gap / 3);
+        if (lastSpawnDistance > gap)
         {
             iteratePool();
             iteration = 0;
@@ -178,10 +178,10 @@ public class TrafficGenerator : MonoBehaviour {
         if (race == null || race.Status != Race.RaceStatus.PursuitMode) return;
         CopSettings copSettings = rm.CurrentRace.GetCopSettings(CopMode.Ambush);
         if (copSettings.PursuitLevel > race.PursuitLevel) return;
-        int time = Random.Range(0, 100);
+        int roll = Random.Range(0, 100);
         // Chance grows with Factor and pursuit level; the roll is 0 to 99, so a product of 100 or
         // more always passes.
-        if (time > copSettings.Factor * 10 * 10 * race.PursuitLevel) return;
+        if (roll > copSettings.Factor * 10 * 10 * race.PursuitLevel) return;
 
         int i = UnityEngine.Random.Range(0, copAmbushPrefab.Count);
 
@@ -218,10 +218,10 @@ public class TrafficGenerator : MonoBehaviour {
 
         int i = UnityEngine.Random.Range(0, roadObstructions.Count);
 
-        Transform ambush = PoolManager.Pools["Propses"].Spawn(roadObstructions[i].transform,
+        Transform obstruction = PoolManager.Pools["Propses"].Spawn(roadObstructions[i].transform,
         transform.position,
          spawnPoints[0].transform.rotation); 
-        ambush.SendMessage("Init", SendMessageOptions.DontRequireReceiver);
+        obstruction.SendMessage("Init", SendMessageOptions.DontRequireReceiver);
         foreach (var car in activeCars)
         {
             var enemy = car.GetComponent<EnemyCarMover>();
@@ -274,8 +274,8 @@ public class TrafficGenerator : MonoBehaviour {
         if (copSettings.PursuitLevel > race.PursuitLevel) return;
         if (!force)
         {
-            int time = UnityEngine.Random.Range(0, 100);
-            if (time > copSettings.Factor * 10 * 10 * race.PursuitLevel) return;
+            int roll = UnityEngine.Random.Range(0, 100);
+            if (roll > copSettings.Factor * 10 * 10 * race.PursuitLevel) return;
         }
 
         // Spawns 30 units behind the player on x, using the back spawn point's rotation.
@@ -304,10 +304,10 @@ public class TrafficGenerator : MonoBehaviour {
     }
 	
 	/// <summary>
-	/// acc picks the prefab index modulo the prefab count, so retries step through prefabs in order
-	/// and wrap.
+	/// prefabIndex is taken modulo the prefab count, so retries step through prefabs in order and
+	/// wrap.
 	/// </summary>
-	void iteratePool(int point = -1, GameObject prefab = null, int acc = -1)
+	void iteratePool(int point = -1, GameObject prefab = null, int prefabIndex = -1)
 	{
 		if (point < 0)
 		{
@@ -316,15 +316,15 @@ public class TrafficGenerator : MonoBehaviour {
 		
 		GameObject _prefab;
 		
-		if (acc == -1)
+		if (prefabIndex == -1)
 		{
 			int rnd = Random.Range(0, _prefabs.Count);
 			_prefab = _prefabs[rnd];
-			acc = rnd;
+			prefabIndex = rnd;
 		}
 		else
 		{
-			_prefab = _prefabs[acc % _prefabs.Count];
+			_prefab = _prefabs[prefabIndex % _prefabs.Count];
 		}
 		
 		
@@ -333,7 +333,7 @@ public class TrafficGenerator : MonoBehaviour {
         if (iteration>_prefabs.Count) return;
         if (!PoolManager.Pools["Enemies"].canSpawn(_prefab.transform)) {
             iteration++;
-			iteratePool(point,null,acc + 1);
+			iteratePool(point,null,prefabIndex + 1);
         } else {
             iteration = 0;
             Generate(point, _prefab);
@@ -359,13 +359,13 @@ public class TrafficGenerator : MonoBehaviour {
 
         Destroy(trafficCar.collider);
 
-        var frndCar = trafficCar.transform;
-        ApplicationUtils.ChangeLayersRecursively(frndCar, "FriendCar");
+        var friendCar = trafficCar.transform;
+        ApplicationUtils.ChangeLayersRecursively(friendCar, "FriendCar");
         var nameTag = (GameObject)Instantiate(friendPrefab);
-        frndCar.parent = nameTag.transform;
-        frndCar.localPosition = Vector3.zero;
+        friendCar.parent = nameTag.transform;
+        friendCar.localPosition = Vector3.zero;
         // Turned 180 degrees so the car faces along the traffic direction inside the tag.
-        frndCar.localRotation = Quaternion.Euler(0, 180, 0);
+        friendCar.localRotation = Quaternion.Euler(0, 180, 0);
 
         Destroy(nameTag.renderer);
         Destroy(car);
@@ -448,9 +448,7 @@ public class TrafficGenerator : MonoBehaviour {
 	
 	public EnemyCarMover[] getActiveCarsInRow(int row)
 	{
-		EnemyCarMover[] cars;
-		cars = spawnPoints[row].activeCars.ToArray() as EnemyCarMover[];
-		return cars;
+		return spawnPoints[row].activeCars.ToArray();
 	}
 	public void moveToRow(EnemyCarMover car,int _from,int _to)
 	{
