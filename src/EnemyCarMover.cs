@@ -167,7 +167,7 @@ public class EnemyCarMover : MonoBehaviour
 				}
 				turning = true;
 				turnFromZ = transform.position.z;
-				Vector3 tempVector;
+				Vector3 turnToPosition;
 				Vector3 turnToRotation;
 				if (turnType == TrafficGenerator.TurnType.LEFT_TURN)
 				{
@@ -177,7 +177,7 @@ public class EnemyCarMover : MonoBehaviour
 					}
 					// The lateral offset of 6.1 units is tweened into turnFromZ, which the turning
 					// block writes back to z each frame.
-					tempVector = transform.position + transform.right * 6.1f;
+					turnToPosition = transform.position + transform.right * 6.1f;
 					turnToRotation = new Vector3(0, -100, 0);
 				}
 				else
@@ -186,11 +186,11 @@ public class EnemyCarMover : MonoBehaviour
 					{
 						turnLightRight.Play();
 					}
-					tempVector = transform.position - transform.right * 6.1f;
+					turnToPosition = transform.position - transform.right * 6.1f;
 					turnToRotation = new Vector3(0, -80, 0);
 				}
 				turnTweener = HOTween.To(this, turnDuration, new TweenParms()
-					.Prop("turnFromZ", tempVector.z)
+					.Prop("turnFromZ", turnToPosition.z)
 						.Ease(EaseType.EaseInOutSine)
 						.OnComplete(OnTurnComplete));
 				// Yoyo with 2 loops of half the turn duration steers out and back, so the car ends
@@ -257,17 +257,17 @@ public class EnemyCarMover : MonoBehaviour
 		else
 		{
 			result = true;
-			foreach (var g in activeCars)
+			foreach (var car in activeCars)
 			{
-				float side = g.transform.position.x - transform.position.x;
-				if (Mathf.Abs(side) > 40)
+				float gap = car.transform.position.x - transform.position.x;
+				if (Mathf.Abs(gap) > 40)
 				{
-					if (g.transform.position.x < transform.position.x && g.speed > speed)
+					if (car.transform.position.x < transform.position.x && car.speed > speed)
 					{
 						result = false;
 						break;
 					}
-					else if (g.transform.position.x > transform.position.x && g.speed < speed)
+					else if (car.transform.position.x > transform.position.x && car.speed < speed)
 					{
 						result = false;
 						break;
