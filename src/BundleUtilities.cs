@@ -9,9 +9,7 @@ public class BundleUtilities
     {
         get
         {
-            AndroidJavaObject currentActivity = CurrentActivity;
-            string packageName = currentActivity.Call<string>("getPackageName", new object[0]);
-            return packageName;
+            return CurrentActivity.Call<string>("getPackageName");
         }
     }
 
@@ -20,7 +18,7 @@ public class BundleUtilities
         get
         {
             AndroidJavaObject currentActivity = CurrentActivity;
-            string packageName = currentActivity.Call<string>("getPackageName", new object[0]);
+            string packageName = currentActivity.Call<string>("getPackageName");
             AndroidJavaObject packageInfo = GetPackageInfo(packageName, currentActivity, 0);
             return packageInfo.Get<string>("versionName");
         }
@@ -31,7 +29,7 @@ public class BundleUtilities
         get
         {
             AndroidJavaObject currentActivity = CurrentActivity;
-            string packageName = currentActivity.Call<string>("getPackageName", new object[0]);
+            string packageName = currentActivity.Call<string>("getPackageName");
             AndroidJavaObject packageInfo = GetPackageInfo(packageName, currentActivity, 0);
             return packageInfo.Get<int>("versionCode");
         }
@@ -43,29 +41,23 @@ public class BundleUtilities
         {
             // Every access builds a new class handle and fetches the activity again, so callers
             // holding the result should reuse it rather than re-reading this property.
-            AndroidJavaClass up = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+            AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
 
-            return up.GetStatic<AndroidJavaObject>("currentActivity");;
+            return unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
         }
     }
 
-    private static AndroidJavaObject GetPackageInfo(string packageName, AndroidJavaObject mCurrentActivity = null, int options = 0)
+    private static AndroidJavaObject GetPackageInfo(string packageName, AndroidJavaObject currentActivity = null, int options = 0)
     {
         // Callers may omit the activity; the current one is looked up here.
-        if (mCurrentActivity == null)
+        if (currentActivity == null)
         {
-            mCurrentActivity = CurrentActivity;
+            currentActivity = CurrentActivity;
         }
 
-        AndroidJavaObject packageManager = mCurrentActivity.Call<AndroidJavaObject>("getPackageManager", new object[0]);
+        AndroidJavaObject packageManager = currentActivity.Call<AndroidJavaObject>("getPackageManager");
         // The boxed int is passed as a Java int, selecting getPackageInfo(String, int); flags 0
         // asks for no optional fields, which versionName and versionCode do not need.
-        AndroidJavaObject packageInfo = packageManager.Call<AndroidJavaObject>("getPackageInfo", new object[2]
-        {
-            packageName,
-            options
-        });
-
-        return packageInfo;
+        return packageManager.Call<AndroidJavaObject>("getPackageInfo", packageName, options);
     }
 }
