@@ -25,9 +25,9 @@ public class PAManager : MonoBehaviour {
 	/// The amount arrives as decimal text; int.Parse throws on empty, non-numeric or out-of-range
 	/// input.
 	/// </summary>
-	public void AddCash(string p){
-		int amount = int.Parse (p);
-		DataOwnerSample.DataModel.Account.AddCash ((CodeStage.AntiCheat.ObscuredTypes.ObscuredInt)amount);
+	public void AddCash(string cash){
+		int amount = int.Parse (cash);
+		DataOwnerSample.DataModel.Account.AddCash (amount);
 	}
 
 	bool isInitializedFirstTime = false;
