@@ -230,7 +230,7 @@ namespace Http
                         _sessionId = binaryReader.ReadInt64();
                         // The Result wrapper is read after the session id. Inside it is the array,
                         // decoded element by element with LeaderInfo.Load.
-                        result = binaryReader.ReadResult(binaryReader1 => binaryReader1.ReadArray(LeaderInfo.Load));
+                        result = binaryReader.ReadResult(reader => reader.ReadArray(LeaderInfo.Load));
                     }
 
                 }
@@ -310,7 +310,7 @@ namespace Http
                     using (var binaryReader = new BinaryReader(memoryStream))
                     {
                         _sessionId = binaryReader.ReadInt64();
-                        result = binaryReader.ReadResult(binaryReader1 => binaryReader1.ReadBoolean());
+                        result = binaryReader.ReadResult(reader => reader.ReadBoolean());
                     }
 
                 }
@@ -451,9 +451,7 @@ namespace Http
 
         private void ProfileValidationCallback(WWW www, Callback<ProfileValidationResult> callback)
         {
-            Result<ProfileValidationResult> result;
-
-            result = new Result<ProfileValidationResult>();
+            var result = new Result<ProfileValidationResult>();
             try
             {
                 if (string.IsNullOrEmpty(www.error))
@@ -510,9 +508,7 @@ namespace Http
 
         private void PurchaseValidationCallback(WWW www, Callback<ProfileValidationResult> callback)
         {
-            Result<ProfileValidationResult> result;
-
-            result = new Result<ProfileValidationResult>();
+            var result = new Result<ProfileValidationResult>();
             try
             {
                 if (string.IsNullOrEmpty(www.error))
@@ -1030,7 +1026,7 @@ namespace Http
             }
         }
         
-        public void Migrate(GameDatas dameDates, Callback<GameProfile> callback)
+        public void Migrate(GameDatas gameDatas, Callback<GameProfile> callback)
         {
         }
 
@@ -1062,9 +1058,7 @@ namespace Http
 
         private void RefreshInfoCallback(WWW www, Callback<RefreshInfo> callback)
         {
-            Result<RefreshInfo> result;
-
-            result = new Result<RefreshInfo>();
+            var result = new Result<RefreshInfo>();
             try
             {
                 if (string.IsNullOrEmpty(www.error))

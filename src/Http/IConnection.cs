@@ -76,6 +76,6 @@ namespace Http
         /// <summary>
         /// Sends local game data to the server and receives the resulting game profile.
         /// </summary>
-        void Migrate(GameDatas dameDates, Callback<GameProfile> callback);
+        void Migrate(GameDatas gameDatas, Callback<GameProfile> callback);
     }
 }
